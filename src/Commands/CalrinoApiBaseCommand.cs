@@ -19,7 +19,7 @@ namespace Calrino.RhinoPlugin.Commands
         {
             // This shows the effective address, which is the stored setting or the default.
             string current = PluginController.ResolveApiBase();
-            RhinoApp.WriteLine("Calrino API base is {0} (default {1})", current, "https://api.service.example");
+            RhinoApp.WriteLine("Calrino API base is {0} (default {1})", current, "https://api.vendor.example");
 
             string value = current;
             // Pressing Enter keeps the current value as the default answer. A cancelled prompt
