@@ -16,7 +16,7 @@ namespace Rhino.UI
         {
             foreach (var type in new[]
             {
-                typeof(Application.IHandler), typeof(Panel.IHandler), typeof(WebView.IHandler), typeof(TableLayout.IHandler),
+                typeof(Application.IHandler), typeof(Panel.IHandler), typeof(WebView.IHandler),
                 typeof(Label.IHandler), typeof(Button.IHandler), typeof(Eto.Drawing.Font.IHandler)
             })
                 Add(type, () => Handler.Create(type));

@@ -117,7 +117,8 @@ namespace Rhino
             var definitionIds = new Dictionary<Guid, Guid>();
             foreach (var definition in source.AllInstanceDefinitions.Where(d => !d.IsDeleted).ToList())
             {
-                var members = objects.Where(o => definition.GetObjectIds().Contains(o.Attributes.ObjectId)).ToList();
+                var memberIds = definition.GetObjectIds().ToHashSet();
+                var members = objects.Where(o => memberIds.Contains(o.Attributes.ObjectId)).ToList();
                 target.AllInstanceDefinitions.Add(definition.Name, definition.Description, Point3d.Origin,
                     members.Select(o => o.Geometry.Duplicate()), members.Select(Attributes));
                 definitionIds[definition.Id] = target.AllInstanceDefinitions.FindName(definition.Name).Id;
