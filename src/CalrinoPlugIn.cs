@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.IO;
-using Eto.Forms;
 using Rhino.PlugIns;
 using Rhino.UI;
 
