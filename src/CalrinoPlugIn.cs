@@ -7,9 +7,9 @@ using Rhino.UI;
 namespace Calrino.RhinoPlugin
 {
     /// <summary>
-    /// The host identifies the plugin by this GUID, so it must stay equal to PlugInId.
+    /// The host identifies the plugin by this GUID, PlugInId.
     /// </summary>
-    [System.Runtime.InteropServices.Guid("84B0B948-7F0D-43A9-B173-AE86ED41EFA6")]
+    [System.Runtime.InteropServices.Guid(PlugInId)]
     public class CalrinoPlugIn : PlugIn
     {
         public const string PlugInId = "84B0B948-7F0D-43A9-B173-AE86ED41EFA6";
