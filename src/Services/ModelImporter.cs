@@ -58,8 +58,8 @@ namespace Calrino.RhinoPlugin.Services
                 // number. Other documents can raise the same static event while the read runs.
                 EventHandler<RhinoObjectEventArgs> handler = (s, e) =>
                 {
-                    var idDoc = e.TheObject?.Document;
-                    if (idDoc != null && idDoc.RuntimeSerialNumber == doc.RuntimeSerialNumber)
+                    var objectDoc = e.TheObject?.Document;
+                    if (objectDoc != null && objectDoc.RuntimeSerialNumber == doc.RuntimeSerialNumber)
                         imported.Add(e.ObjectId);
                 };
 
@@ -232,15 +232,15 @@ namespace Calrino.RhinoPlugin.Services
 
             // The UTM offsets are in meters and are scaled to model units. For example, a 100 m
             // offset in a millimeter model becomes 100000.
-            double us = RhinoMath.UnitScale(UnitSystem.Meters, doc.ModelUnitSystem);
-            Vector3d dEast = docAnchor.ModelEast;
-            Vector3d dNorth = docAnchor.ModelNorth;
+            double unitScale = RhinoMath.UnitScale(UnitSystem.Meters, doc.ModelUnitSystem);
+            Vector3d docEast = docAnchor.ModelEast;
+            Vector3d docNorth = docAnchor.ModelNorth;
             // A missing or zero direction falls back to world X or Y, so that Unitize has a valid
             // vector to work on.
-            if (!dEast.IsValid || dEast.IsZero) dEast = Vector3d.XAxis;
-            if (!dNorth.IsValid || dNorth.IsZero) dNorth = Vector3d.YAxis;
-            dEast.Unitize();
-            dNorth.Unitize();
+            if (!docEast.IsValid || docEast.IsZero) docEast = Vector3d.XAxis;
+            if (!docNorth.IsValid || docNorth.IsZero) docNorth = Vector3d.YAxis;
+            docEast.Unitize();
+            docNorth.Unitize();
 
             // Orient the file's north onto the document's model north and slide it onto the
             // document's anchor.
@@ -248,8 +248,8 @@ namespace Calrino.RhinoPlugin.Services
             if (!fileNorth.IsValid || fileNorth.IsZero) fileNorth = Vector3d.YAxis;
             fileNorth.Unitize();
 
-            Transform orient = Transform.Rotation(fileNorth, dNorth, Point3d.Origin);
-            Vector3d delta = dEast * (dE * us) + dNorth * (dN * us);
+            Transform orient = Transform.Rotation(fileNorth, docNorth, Point3d.Origin);
+            Vector3d delta = docEast * (dE * unitScale) + docNorth * (dN * unitScale);
             // The rotation is applied first, about the origin. The translation then adds the
             // document base point and the oriented grid offset.
             Transform move = Transform.Translation(docAnchor.ModelBasePoint - Point3d.Origin + delta) * orient;
